@@ -184,6 +184,9 @@ namespace PrilaLia
 
         private void exitToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            // Taken out of the tray while the display is still open, so that nothing is left to
+            // remove from it at shutdown.
+            notifyIcon1.Visible = false;
             this.Close();
         }
 
@@ -281,8 +284,12 @@ namespace PrilaLia
                 string inputPath = ConfigurationManager.AppSettings["InputFilePath"];
                 string inputName = ConfigurationManager.AppSettings["InputFileName"];
 
+                // The tray icon belongs to the UI thread, which must show the balloon.
+                this.Invoke(new Action(() =>
+                {
                 notifyIcon1.Visible = true;
                 notifyIcon1.ShowBalloonTip(3000, "Jalralor Chiusura automation", "Exporting began", ToolTipIcon.None);
+                }));
 
                 this.started = true;
                 Automation automation = new Automation();
