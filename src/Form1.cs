@@ -228,16 +228,16 @@ namespace PrilaLia
         }
 
         /// <summary>
-        /// Ticks every 60000 ms. The hour and minute are compared as unpadded strings, so a
-        /// configured hour of "9" matches and "09" never does.
+        /// Ticks every 60000 ms. The hour and minute are compared as numbers, so "9" and "09" both
+        /// match; a setting that is not a number never does.
         /// </summary>
         private void timer1_Tick(object sender, EventArgs e)
         {
-            if (ConfigUtil.GetHour() == DateTime.Now.Hour.ToString())
+            if (int.TryParse(ConfigUtil.GetHour(), out int hour) && hour == DateTime.Now.Hour)
             {
                 // started stays true while a run is in progress, which blocks another start from
                 // the same matching minute.
-                if (((ConfigUtil.GetMinute() == DateTime.Now.Minute.ToString()) && (!started)))
+                if (((int.TryParse(ConfigUtil.GetMinute(), out int minute) && minute == DateTime.Now.Minute) && (!started)))
                 {
                     pianificataToolStripMenuItem.Enabled = false;
                     notifyIcon1.Visible = true;

@@ -93,6 +93,30 @@ namespace PrilaLia.Tests
         }
 
         [Fact]
+        public void PianificataStartsTheRunAtTheConfiguredTimeWrittenWithALeadingZero()
+        {
+            DateTime now;
+            do
+            {
+                now = DateTime.Now;
+                machine.Save(new Dictionary<string, string> { { "Hour", "0" + now.Hour }, { "Minute", "0" + now.Minute } });
+            } while (DateTime.Now.Minute != now.Minute);
+
+            using (var form = new Form1())
+            {
+                form.Show();
+                var pianificata = Field<ToolStripMenuItem>(form, "pianificataToolStripMenuItem");
+                pianificata.PerformClick();
+                Assert.Equal("Pianificata Stop", pianificata.Text);
+                typeof(Form1).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                WaitForTheRun(form);
+            }
+
+            Assert.True(File.Exists(machine.Out(machine.OutputName)));
+            Assert.Single(machine.Mails());
+        }
+
+        [Fact]
         public void SalvaWritesTheSettingsIntoTheConfigFile()
         {
             machine.Save(new Dictionary<string, string> { { "Hour", "07" }, { "Sender", "altro@example.com" } });
