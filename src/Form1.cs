@@ -270,7 +270,7 @@ namespace PrilaLia
 
         private void button2_Click(object sender, EventArgs e)
         {
-     
+            Tests.JalralorTesting.AutomationTest();
 
         }
 

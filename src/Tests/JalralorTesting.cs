@@ -2,6 +2,7 @@ using PrilaLia.Utils;
 using Logging;
 using System;
 using System.Configuration;
+using System.IO;
 using static PrilaLia.Utils.ExcelUtils;
 
 namespace PrilaLia.Tests
@@ -28,7 +29,7 @@ namespace PrilaLia.Tests
                     ConfigurationManager.AppSettings["StatusEmail"],
                     "CALNERIO IMPORTO SINGOLE RATA " + DateTime.Now.ToShortDateString(),
                     "CALNERIO prelievo dell’importo della singola rata : " + DateTime.Now.ToShortDateString(),
-                    ConfigurationManager.AppSettings["OutputFilePath"] + ConfigurationManager.AppSettings["OutputFileName"]
+                    Path.Combine(ConfigurationManager.AppSettings["OutputFilePath"], FileUtils.AppendDateToFileName(ConfigurationManager.AppSettings["OutputFileName"]))
                     );
             }
             else

@@ -117,6 +117,19 @@ namespace PrilaLia.Tests
         }
 
         [Fact]
+        public void TheTestsButtonRunsTheProgramsTestRunAndMailsTheDatedWorkbook()
+        {
+            using (var form = new Form1())
+            {
+                form.Show();
+                ((Button)form.Controls["button2"]).PerformClick();
+            }
+
+            Assert.Equal("ok", machine.OutputColumn("Operation Status").First());
+            Assert.Contains(machine.OutputName, machine.Mails().Single());
+        }
+
+        [Fact]
         public void SalvaWritesTheSettingsIntoTheConfigFile()
         {
             machine.Save(new Dictionary<string, string> { { "Hour", "07" }, { "Sender", "altro@example.com" } });
