@@ -284,7 +284,8 @@ namespace PrilaLia
 
        /// <summary>
        /// Lists the second tree, filters it through RemovePtlE and groups the files by parsed
-       /// client code.
+       /// client code. Returns null when the tree can't be listed, and Run goes on with the first
+       /// tree alone.
        /// </summary>
        public Dictionary<int, List<FileInfo>> BuildDictionary(string searchDir)
        {
@@ -292,6 +293,8 @@ namespace PrilaLia
            Dictionary<int, List<FileInfo>> filesDict = new Dictionary<int, List<FileInfo>>();
 
            filesInfo = FileUtils.BuildFileList(new DirectoryInfo(searchDir));
+           if (filesInfo == null)
+               return null;
            filesInfo = FileUtils.RemovePtlE(filesInfo);
            filesDict = FileUtils.BuildDictionaryFromFilesList(filesInfo);
            

@@ -130,6 +130,16 @@ namespace PrilaLia.Tests
         }
 
         [Fact]
+        public void AMissingSecondTreeLeavesTheFirstTreeToTheRun()
+        {
+            machine.Save(new Dictionary<string, string> { { "SecondSearchPath", machine.Path("nessuna") } });
+
+            Assert.Equal("OK", new Automation().Run(ExcelUtils.GetExcelDT(machine.Path("in"), "input.xlsx")));
+
+            Assert.Equal(new[] { "ok", "not Ok", "ok", "not Ok" }, machine.OutputColumn("Operation Status"));
+        }
+
+        [Fact]
         public void SalvaWritesTheSettingsIntoTheConfigFile()
         {
             machine.Save(new Dictionary<string, string> { { "Hour", "07" }, { "Sender", "altro@example.com" } });
