@@ -5,7 +5,6 @@ using PrilaLia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -223,7 +222,7 @@ namespace PrilaLia.Tests
                     if (Directory.Exists(Path(folder)))
                         Directory.Delete(Path(folder), true);
                 }
-                foreach (string message in Mails(true))
+                foreach (string message in MailFiles())
                     File.Delete(message);
 
                 WriteInput("input.xlsx", "DATA1");
@@ -259,12 +258,12 @@ namespace PrilaLia.Tests
                 system.SetValue(null, Activator.CreateInstance(system.GetValue(null).GetType(), true));
             }
 
-            public IEnumerable<string> Mails(bool asFiles = false)
+            public List<string> Mails() { return MailFiles().Select(File.ReadAllText).ToList(); }
+
+            private string[] MailFiles()
             {
                 string received = Path("mail/new");
-                if (!Directory.Exists(received))
-                    return new string[0];
-                return Directory.GetFiles(received).Select(file => asFiles ? file : File.ReadAllText(file)).ToList();
+                return Directory.Exists(received) ? Directory.GetFiles(received) : new string[0];
             }
 
             /// <summary>
