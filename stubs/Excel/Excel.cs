@@ -88,10 +88,12 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Workbook
     {
-        internal Workbook(IWorkbook book) { Worksheets = new Sheets(book); ActiveSheet = new Worksheet(book, book.ActiveSheetIndex); }
+        private readonly IWorkbook book;
+
+        internal Workbook(IWorkbook book) { this.book = book; Worksheets = new Sheets(book); }
 
         public Sheets Worksheets { get; }
-        internal Worksheet ActiveSheet { get; }
+        internal Worksheet ActiveSheet { get { return new Worksheet(book, book.ActiveSheetIndex); } }
     }
 
     public class Sheets
