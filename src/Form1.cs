@@ -265,7 +265,14 @@ namespace PrilaLia
                 manualeToolStripMenuItem.Enabled = true;
             }
 
-            notifyIcon1.ShowBalloonTip(3000, "JALRALOR CHIUSURA automation", "Exporting done", ToolTipIcon.None);
+            // A run that threw is logged and reported as failed, not as done.
+            if (e.Error != null)
+            {
+                Logger.LogInfo(e.Error);
+                notifyIcon1.ShowBalloonTip(3000, "JALRALOR CHIUSURA automation", "Exporting failed", ToolTipIcon.Error);
+            }
+            else
+                notifyIcon1.ShowBalloonTip(3000, "JALRALOR CHIUSURA automation", "Exporting done", ToolTipIcon.None);
         }
 
         private void button2_Click(object sender, EventArgs e)
@@ -292,6 +299,9 @@ namespace PrilaLia
                 }));
 
                 this.started = true;
+            // Cleared in finally, so a run that throws does not block every later scheduled start.
+            try
+            {
                 Automation automation = new Automation();
                 string operationResult = automation.Run( ExcelUtils.GetExcelDT ( inputPath,inputName));
 
@@ -311,8 +321,11 @@ namespace PrilaLia
                 {
                     Logger.LogInfo("Excel file not exported");
                 }
-
+            }
+            finally
+            {
                 started = false;
+            }
                 Logger.LogInfo("Done with the automation on" + DateTime.Now.ToString());
 
 

@@ -92,6 +92,33 @@ namespace PrilaLia.Tests
         }
 
         [Fact]
+        public void AFailedRunIsLoggedAndLeavesTheScheduleFree()
+        {
+            machine.Save(new Dictionary<string, string> { { "InputFileName", "manca.xlsx" } });
+
+            using (var form = new Form1())
+            {
+                form.Show();
+                Field<ToolStripMenuItem>(form, "manualeToolStripMenuItem").PerformClick();
+                WaitForTheRun(form);
+
+                DateTime now;
+                do
+                {
+                    now = DateTime.Now;
+                    machine.Save(new Dictionary<string, string> { { "Hour", now.Hour.ToString() }, { "Minute", now.Minute.ToString() } });
+                } while (DateTime.Now.Minute != now.Minute);
+                Field<ToolStripMenuItem>(form, "pianificataToolStripMenuItem").PerformClick();
+                typeof(Form1).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                Assert.True(Field<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker1").IsBusy);
+                WaitForTheRun(form);
+            }
+
+            Assert.Contains("NullReferenceException", File.ReadAllText(Directory.GetFiles(machine.Path("log")).Single()));
+            Assert.Empty(machine.Mails());
+        }
+
+        [Fact]
         public void PianificataStartsTheRunAtTheConfiguredTimeWrittenWithALeadingZero()
         {
             DateTime now;
