@@ -262,7 +262,8 @@ namespace PrilaLia
             if (pianificataToolStripMenuItem.Enabled == false)
             {
                 pianificataToolStripMenuItem.Enabled = true;
-                manualeToolStripMenuItem.Enabled = true;
+                // Stays disabled while the schedule is on, as Pianificata Start left it.
+                manualeToolStripMenuItem.Enabled = !timer1.Enabled;
             }
 
             // A run that threw is logged and reported as failed, not as done.
