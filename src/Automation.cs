@@ -303,14 +303,13 @@ namespace PrilaLia
 
 
        /// <summary>
-       /// Accepts a file only if it sits at ...\dd.MM.yyyy\&lt;code&gt;\file. The parsed folder
-       /// code, as text, must equal the raw COD_VEL cell, so a code that changes when run through
-       /// ParseCodVel never matches.
+       /// Accepts a file only if it sits at ...\dd.MM.yyyy\&lt;code&gt;\file. The folder code and
+       /// the COD_VEL cell are both parsed, so "00456" or " 456 " match a folder of 456.
        /// </summary>
        private bool CheckParentDirs(FileInfo debt, string cod_vel, string data)
        {
 
-           if ( (FileUtils.ParseCodVel(debt.Directory.Name).ToString() == cod_vel) 
+           if ( (FileUtils.ParseCodVel(debt.Directory.Name) == FileUtils.ParseCodVel(cod_vel)) 
                && (debt.Directory.Parent.Name.ToString() == FolderDateFormat(data)))
                return true;
 

@@ -63,7 +63,7 @@ namespace PrilaLia.Tests
             }
 
             Assert.Equal("pdf 123", File.ReadAllText(machine.Out("2021/marzo 2021/05.03.2021/123/C001.pdf")));
-            Assert.Equal("jpg 456", File.ReadAllText(machine.Out("2021/marzo 2021/05.03.2021/456/C002.jpg")));
+            Assert.Equal("jpg 456", File.ReadAllText(machine.Out("2021/marzo 2021/05.03.2021/00456/C002.jpg")));
             Assert.Equal("pdf 789", File.ReadAllText(machine.Out("2021/dicembre 2021/09.12.2021/789/C003.pdf")));
             Assert.Equal(new[] { "ok", "ok", "ok", "not Ok" }, machine.OutputColumn("Operation Status"));
             Assert.Equal("File non trovato", machine.OutputColumn("Path of Destination").Last());
@@ -308,7 +308,8 @@ namespace PrilaLia.Tests
 
             /// <summary>
             /// Four rows, DATA1 (or the given header) fifth, with real dates: 123 in the first tree,
-            /// 456 in the second, 789 in the first under another layout, 999 nowhere.
+            /// 456 in the second (its code written as text with leading zeros), 789 in the first under
+            /// another layout, 999 nowhere.
             /// </summary>
             private void WriteInput(string name, string dateHeader)
             {
@@ -320,7 +321,7 @@ namespace PrilaLia.Tests
                 {
                     new object[] { "COD_VEL", "CONTRATTO", "NOME", "IMPORTO", dateHeader },
                     new object[] { 123, "C001", "Rossi", 10.5, new DateTime(2021, 3, 5) },
-                    new object[] { 456, "C002", "Bianchi", 20, new DateTime(2021, 3, 5) },
+                    new object[] { "00456", "C002", "Bianchi", 20, new DateTime(2021, 3, 5) },
                     new object[] { 789, "C003", "Verdi", 30, new DateTime(2021, 12, 9) },
                     new object[] { 999, "C004", "Neri", 40, new DateTime(2021, 12, 9) },
                 };
