@@ -39,20 +39,19 @@ namespace PrilaLia
             
             string serializationFile = ConfigurationManager.AppSettings["SerializedDictPath"];
             
-            // Creating the missing folder first lets File.Open below succeed on a first run;
-            // FileMode.Create then truncates any older content.
+            // Creating the missing folder first lets the file be written below on a first run.
             if (!File.Exists(serializationFile))
             {
                 FileInfo info = new FileInfo(serializationFile);
                 info.Directory.Create();               
                 File.Create(serializationFile).Dispose();
             }
-            using (Stream stream = File.Open(serializationFile, FileMode.Create))
+            // Written in memory first, so a failed write leaves the previous snapshot whole.
+            using (MemoryStream stream = new MemoryStream())
             {
                 var serializer = new DataContractSerializer(typeof(List<DataItem<TKey, TValue>>));
 
-                // A failed write is logged and swallowed, so callers see no error and the file may
-                // be left empty or partial.
+                // A failed write is logged and thrown on to the caller.
                 try
                 {                    
                     serializer.WriteObject(stream, tempdataitems);
@@ -61,8 +60,9 @@ namespace PrilaLia
                 catch (Exception ex)
                 {
                     Logging.Logger.LogInfo(ex);
-
+                    throw;
                 }
+                File.WriteAllBytes(serializationFile, stream.ToArray());
             }
         }
         
@@ -75,8 +75,10 @@ namespace PrilaLia
             
             String serializationFile = ConfigurationManager.AppSettings["SerializedDictPath"];
 
-            // OpenOrCreate makes an empty file when none exists, and reading that empty file
-            // throws from ReadObject.
+            // Before the first snapshot there is nothing to read.
+            if (!File.Exists(serializationFile))
+                return new Dictionary<TKey, TValue>();
+
             using (Stream stream = File.Open(serializationFile, FileMode.OpenOrCreate))
             {
                 var serializer = new DataContractSerializer(typeof(List<DataItem<TKey, TValue>>));

@@ -179,12 +179,18 @@ namespace PrilaLia.Tests
         [Fact]
         public void TheDictionarySnapshotRoundTripsThroughItsSetting()
         {
-            var dict = new Dictionary<int, string> { { 123, "C001" }, { 456, "C002" } };
+            Assert.Empty(DictionaryDeserialize<int, object>.Deserialize());
+            var dict = new Dictionary<int, object> { { 123, "C001" }, { 456, "C002" } };
 
-            new DictionarySerializer<int, string>(dict).Serialize();
+            new DictionarySerializer<int, object>(dict).Serialize();
 
             Assert.True(File.Exists(ConfigurationManager.AppSettings["SerializedDictPath"]));
-            Assert.Equal(dict, DictionaryDeserialize<int, string>.Deserialize());
+            Assert.Equal(dict, DictionaryDeserialize<int, object>.Deserialize());
+
+            // A value that can't be written fails the call and leaves the snapshot as it was.
+            var unwritable = new Dictionary<int, object> { { 789, new System.Net.Mail.MailAddress(Machine.Recipient) } };
+            Assert.ThrowsAny<Exception>(() => new DictionarySerializer<int, object>(unwritable).Serialize());
+            Assert.Equal(dict, DictionaryDeserialize<int, object>.Deserialize());
         }
 
         private static T Field<T>(object owner, string name)
@@ -244,7 +250,7 @@ namespace PrilaLia.Tests
             /// </summary>
             public void Reset()
             {
-                foreach (string folder in new[] { "in", "first", "second", "out", "log" })
+                foreach (string folder in new[] { "in", "first", "second", "out", "log", "dict" })
                 {
                     if (Directory.Exists(Path(folder)))
                         Directory.Delete(Path(folder), true);
