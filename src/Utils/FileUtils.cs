@@ -48,9 +48,8 @@ namespace PrilaLia.Utils
         {
             try
             {
-                // GetFiles returns all results at once, so one inaccessible subfolder abandons the
-                // whole scan with nothing added.
-                foreach (FileInfo file in dir.GetFiles(searchPattern, SearchOption.AllDirectories))
+                // One folder at a time, so an inaccessible subfolder drops only its own files.
+                foreach (FileInfo file in dir.GetFiles(searchPattern))
                 {
                     files.Add(file);
                 }
@@ -60,12 +59,17 @@ namespace PrilaLia.Utils
                 Console.WriteLine("Directory {0}  \n could not be accessed!!!!", dir.FullName);
                 return;  // We alredy got an error trying to access dir so dont try to access it again
             }
+
+            foreach (DirectoryInfo subDir in dir.GetDirectories())
+            {
+                folders.Add(subDir);
+                FullDirList(subDir, searchPattern);
+            }
         }
 
         /// <summary>
         /// Expects root\year\month folders. Returns the built date folder plus codClient on the
-        /// first subfolder whose full path, reduced to digits, equals codClient. Otherwise returns
-        /// "".
+        /// first subfolder whose name, reduced to digits, equals codClient. Otherwise returns "".
         /// </summary>
         public static string TwoLevelTraverse(string extractedDate, string codClient, DirectoryInfo rootDir)
         {
@@ -85,7 +89,7 @@ namespace PrilaLia.Utils
                             {
                                 foreach (var client in Directory.GetDirectories(strings[0]))
                                 {
-                                    if (Regex.Replace(client, "[^0-9]", "").Trim() == codClient)
+                                    if (Regex.Replace(Path.GetFileName(client), "[^0-9]", "").Trim() == codClient)
                                     {
                                         return strings[0] += strings[1];
                                     }
