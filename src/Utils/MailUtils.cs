@@ -58,7 +58,7 @@ namespace PrilaLia.Utils
                     smtpClient.Timeout = 300000;
 
                     // Send failures are caught here so the finally block still releases the
-                    // attachment's file handle.
+                    // attachment's file handle and the client's connection.
                     try
                     {
                         smtpClient.Send(mail);
@@ -77,6 +77,7 @@ namespace PrilaLia.Utils
                         {
                             att.Dispose();
                         }
+                        smtpClient.Dispose();
                     }
                 }
             }
