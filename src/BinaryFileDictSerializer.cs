@@ -44,7 +44,6 @@ namespace PrilaLia
             {
                 FileInfo info = new FileInfo(serializationFile);
                 info.Directory.Create();               
-                File.Create(serializationFile).Dispose();
             }
             // Written in memory first, so a failed write leaves the previous snapshot whole.
             using (MemoryStream stream = new MemoryStream())
@@ -79,7 +78,7 @@ namespace PrilaLia
             if (!File.Exists(serializationFile))
                 return new Dictionary<TKey, TValue>();
 
-            using (Stream stream = File.Open(serializationFile, FileMode.OpenOrCreate))
+            using (Stream stream = File.Open(serializationFile, FileMode.Open))
             {
                 var serializer = new DataContractSerializer(typeof(List<DataItem<TKey, TValue>>));
                 stream.Position = 0;
