@@ -102,14 +102,9 @@ namespace PrilaLia.Tests
                 Field<ToolStripMenuItem>(form, "manualeToolStripMenuItem").PerformClick();
                 WaitForTheRun(form);
 
-                DateTime now;
-                do
-                {
-                    now = DateTime.Now;
-                    machine.Save(new Dictionary<string, string> { { "Hour", now.Hour.ToString() }, { "Minute", now.Minute.ToString() } });
-                } while (DateTime.Now.Minute != now.Minute);
+                machine.SaveTheTimeNow("");
                 Field<ToolStripMenuItem>(form, "pianificataToolStripMenuItem").PerformClick();
-                typeof(Form1).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                Tick(form);
                 Assert.True(Field<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker1").IsBusy);
                 WaitForTheRun(form);
             }
@@ -121,12 +116,7 @@ namespace PrilaLia.Tests
         [Fact]
         public void PianificataStartsTheRunAtTheConfiguredTimeWrittenWithALeadingZero()
         {
-            DateTime now;
-            do
-            {
-                now = DateTime.Now;
-                machine.Save(new Dictionary<string, string> { { "Hour", "0" + now.Hour }, { "Minute", "0" + now.Minute } });
-            } while (DateTime.Now.Minute != now.Minute);
+            machine.SaveTheTimeNow("0");
 
             using (var form = new Form1())
             {
@@ -134,7 +124,7 @@ namespace PrilaLia.Tests
                 var pianificata = Field<ToolStripMenuItem>(form, "pianificataToolStripMenuItem");
                 pianificata.PerformClick();
                 Assert.Equal("Pianificata Stop", pianificata.Text);
-                typeof(Form1).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+                Tick(form);
                 WaitForTheRun(form);
             }
 
@@ -196,6 +186,14 @@ namespace PrilaLia.Tests
         private static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>
+        /// What the schedule's timer does each minute.
+        /// </summary>
+        private static void Tick(Form1 form)
+        {
+            typeof(Form1).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
         }
 
         /// <summary>
@@ -289,6 +287,19 @@ namespace PrilaLia.Tests
                 }
                 FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
                 system.SetValue(null, Activator.CreateInstance(system.GetValue(null).GetType(), true));
+            }
+
+            /// <summary>
+            /// Saves the clock's hour and minute, each written after prefix, within one minute.
+            /// </summary>
+            public void SaveTheTimeNow(string prefix)
+            {
+                DateTime now;
+                do
+                {
+                    now = DateTime.Now;
+                    Save(new Dictionary<string, string> { { "Hour", prefix + now.Hour }, { "Minute", prefix + now.Minute } });
+                } while (DateTime.Now.Minute != now.Minute);
             }
 
             public List<string> Mails() { return MailFiles().Select(File.ReadAllText).ToList(); }
