@@ -26,8 +26,6 @@ namespace PrilaLia
        private DataColumn destinationPath;
        private DataColumn sourcePath;
 
-       private IEnumerable<FileInfo> filesInfo = null;
-
        private Dictionary<int, List<FileInfo>> filesDict;
 
        public Automation()
@@ -179,8 +177,7 @@ namespace PrilaLia
                String monthName = en.DateTimeFormat.GetMonthName(parsedDate.Month).ToUpper();
                monthName = FileUtils.enCultureToItalian(monthName);
 
-               string year = parsedDate.Day.ToString();
-               year = parsedDate.Year.ToString();
+               string year = parsedDate.Year.ToString();
 
                string folderDate = parsedDate.ToString("dd'.'MM'.'yyyy ");
 
@@ -209,8 +206,7 @@ namespace PrilaLia
                String monthName = en.DateTimeFormat.GetMonthName(parsedDate.Month).ToUpper();
                monthName = FileUtils.enCultureToItalian(monthName);
 
-               string year1 = parsedDate.Day.ToString();
-               year1 = parsedDate.Year.ToString();
+               string year1 = parsedDate.Year.ToString();
 
                string folderDate = parsedDate.ToString("dd'_'MM'_'yyyy ");
 
@@ -238,8 +234,7 @@ namespace PrilaLia
                String monthName = en.DateTimeFormat.GetMonthName(parsedDate.Month).ToUpper();
                monthName = FileUtils.enCultureToItalian(monthName);
 
-               string year = parsedDate.Day.ToString();
-               year = parsedDate.Year.ToString();
+               string year = parsedDate.Year.ToString();
 
                string folderDate = parsedDate.ToString("dd'.'MM'.'yyyy ");
                result = Path.Combine(rootDir, year + "\\" + monthName + " " + year + "\\JALRALOR "  + folderDate + "\\" + codClient + ".pdf");
@@ -268,12 +263,9 @@ namespace PrilaLia
            String monthName = en.DateTimeFormat.GetMonthName(parsedDate.Month).ToUpper();
            monthName = FileUtils.enCultureToItalian(monthName);
            
-           string year = parsedDate.Day.ToString();
-           year = parsedDate.Year.ToString();
+           string year = parsedDate.Year.ToString();
 
-           String folderDate = "";
-
-           folderDate = parsedDate.ToString("dd'.'MM'.'yyyy");
+           String folderDate = parsedDate.ToString("dd'.'MM'.'yyyy");
        
            result = Path.Combine( destinationPathRoot, year + "\\" + monthName +  " "+  year + "\\" + folderDate + "\\" + cod_vel + "\\" + contratto + ext);
 
@@ -310,7 +302,7 @@ namespace PrilaLia
        {
 
            if ( (FileUtils.ParseCodVel(debt.Directory.Name) == FileUtils.ParseCodVel(cod_vel)) 
-               && (debt.Directory.Parent.Name.ToString() == FolderDateFormat(data)))
+               && (debt.Directory.Parent.Name == FolderDateFormat(data)))
                return true;
 
            return false;
@@ -327,11 +319,6 @@ namespace PrilaLia
            if (input_file_date != "")
            {
                parsedDate = DateTime.Parse(input_file_date);
-
-               String monthName = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(parsedDate.Month).ToUpper();
-
-               string year = parsedDate.Day.ToString();
-               year = parsedDate.Year.ToString();
 
                string folderDate = parsedDate.ToString("dd'.'MM'.'yyyy");
 
