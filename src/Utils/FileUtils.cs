@@ -117,10 +117,7 @@ namespace PrilaLia.Utils
                 strings = new string[2];
 
                 string currMonth = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(date.Month).ToUpper();
-                int dayInt = date.Day;
-                string day = dayInt.ToString();
-                int yearInt = date.Year;
-                string year = yearInt.ToString();
+                string year = date.Year.ToString();
 
                 string dayNameFolder = date.ToString("dd'.'MM'.'yyyy ");// 09.12.2019)
 
@@ -171,9 +168,7 @@ namespace PrilaLia.Utils
                         }
                         else
                         {
-                            List<FileInfo> tmp = dict[x];
-                            tmp.Add(fileInfo);
-                            dict[x] = tmp;
+                            dict[x].Add(fileInfo);
                         }
 
                     }
@@ -260,11 +255,9 @@ namespace PrilaLia.Utils
             month        = enCultureToItalian(month);
             string stringDay,stringYear;
 
-            int dayMonth = day.Day;
-            stringDay = dayMonth.ToString();
+            stringDay = day.Day.ToString();
 
-            int iYear  = day.Year;
-            stringYear = iYear.ToString();
+            stringYear = day.Year.ToString();
 
             return name + "_" + month + "_" + stringDay + "_" + stringYear + ext;
         }
