@@ -42,15 +42,15 @@ namespace PrilaLia.Utils
                 int rowCount = 1;
                 int colCount = 1;
 
-                foreach (DataRow dc in dt.Rows)
+                foreach (DataRow dataRow in dt.Rows)
                 {
                     colCount = 1;
-                    foreach (DataColumn acc in dt.Columns)
+                    foreach (DataColumn column in dt.Columns)
                     {
                         // The text format is set before the value so Excel stores it as typed
                         // instead of converting numbers or dates.
                         xlApp.Cells[rowCount, colCount].NumberFormat = "@";
-                        xlApp.Cells[rowCount, colCount] = dc[acc];
+                        xlApp.Cells[rowCount, colCount] = dataRow[column];
                         colCount++;
                     }
                     rowCount++;
@@ -199,7 +199,7 @@ namespace PrilaLia.Utils
             }
             catch (Exception ex)
             {
-                Logger.LogInfo(ex.Message.ToString());
+                Logger.LogInfo(ex.Message);
             }
             finally
             {
@@ -254,7 +254,7 @@ namespace PrilaLia.Utils
                         }
                         catch (InvalidCastException e)
                         {
-                            Logger.LogInfo(e.Message.ToString()+"cell: " + i + "," + j);
+                            Logger.LogInfo(e.Message+"cell: " + i + "," + j);
                         }
                         catch (Exception e)
                         {
@@ -269,7 +269,7 @@ namespace PrilaLia.Utils
 
                         }catch(Exception e)
                         {
-                            Logger.LogInfo(e.Message.ToString()+"cell: " + i + "," + j);
+                            Logger.LogInfo(e.Message+"cell: " + i + "," + j);
                         }
                     }
                 }

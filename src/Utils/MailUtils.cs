@@ -69,7 +69,7 @@ namespace PrilaLia.Utils
                     }catch (Exception e)
                     {
                         string timestamp = DateTime.Now.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-                        Logger.LogInfo(timestamp + e.Message.ToString());
+                        Logger.LogInfo(timestamp + e.Message);
                     }
                     finally
                     {
