@@ -17,15 +17,15 @@ namespace PrilaLia
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.NotifyIcon notifyIcon1;
         private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
+        private System.Windows.Forms.ToolStripMenuItem configurazioneToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem startToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem startToolStripMenuItem1;
         private System.Windows.Forms.ToolStripMenuItem manualeToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem pianificataToolStripMenuItem;
         private System.Windows.Forms.Timer timer1;
         private System.ComponentModel.BackgroundWorker backgroundWorker1;
         private System.Windows.Forms.Button button1;
-        private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button testsButton;
         private System.Windows.Forms.Button button3;
         private bool started;
 
@@ -46,15 +46,15 @@ namespace PrilaLia
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
             this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
             this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
+            this.configurazioneToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.startToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.startToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
             this.manualeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.pianificataToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.timer1 = new System.Windows.Forms.Timer(this.components);
             this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
             this.button1 = new System.Windows.Forms.Button();
-            this.button2 = new System.Windows.Forms.Button();
+            this.testsButton = new System.Windows.Forms.Button();
             this.button3 = new System.Windows.Forms.Button();
             this.contextMenuStrip1.SuspendLayout();
             this.SuspendLayout();
@@ -69,27 +69,27 @@ namespace PrilaLia
             // contextMenuStrip1
             // 
             this.contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.configurazioneToolStripMenuItem,
             this.startToolStripMenuItem,
-            this.startToolStripMenuItem1,
             this.exitToolStripMenuItem});
             this.contextMenuStrip1.Name = "contextMenuStrip1";
             this.contextMenuStrip1.Size = new System.Drawing.Size(158, 70);
             // 
+            // configurazioneToolStripMenuItem
+            // 
+            this.configurazioneToolStripMenuItem.Name = "configurazioneToolStripMenuItem";
+            this.configurazioneToolStripMenuItem.Size = new System.Drawing.Size(157, 22);
+            this.configurazioneToolStripMenuItem.Text = "Configurazione";
+            this.configurazioneToolStripMenuItem.Click += new System.EventHandler(this.configurazioneToolStripMenuItem_Click);
+            // 
             // startToolStripMenuItem
             // 
-            this.startToolStripMenuItem.Name = "startToolStripMenuItem";
-            this.startToolStripMenuItem.Size = new System.Drawing.Size(157, 22);
-            this.startToolStripMenuItem.Text = "Configurazione";
-            this.startToolStripMenuItem.Click += new System.EventHandler(this.startToolStripMenuItem_Click);
-            // 
-            // startToolStripMenuItem1
-            // 
-            this.startToolStripMenuItem1.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.startToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.manualeToolStripMenuItem,
             this.pianificataToolStripMenuItem});
-            this.startToolStripMenuItem1.Name = "startToolStripMenuItem1";
-            this.startToolStripMenuItem1.Size = new System.Drawing.Size(157, 22);
-            this.startToolStripMenuItem1.Text = "Start";
+            this.startToolStripMenuItem.Name = "startToolStripMenuItem";
+            this.startToolStripMenuItem.Size = new System.Drawing.Size(157, 22);
+            this.startToolStripMenuItem.Text = "Start";
             // 
             // manualeToolStripMenuItem
             // 
@@ -103,7 +103,7 @@ namespace PrilaLia
             this.pianificataToolStripMenuItem.Name = "pianificataToolStripMenuItem";
             this.pianificataToolStripMenuItem.Size = new System.Drawing.Size(161, 22);
             this.pianificataToolStripMenuItem.Text = "Pianificata Start";
-            this.pianificataToolStripMenuItem.Click += new System.EventHandler(this.pianificataToolStripMenuItem_Click_1);
+            this.pianificataToolStripMenuItem.Click += new System.EventHandler(this.pianificataToolStripMenuItem_Click);
             // 
             // exitToolStripMenuItem
             // 
@@ -131,15 +131,15 @@ namespace PrilaLia
             this.button1.Text = "button1";
             this.button1.UseVisualStyleBackColor = true;
             // 
-            // button2
+            // testsButton
             // 
-            this.button2.Location = new System.Drawing.Point(115, 149);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(75, 23);
-            this.button2.TabIndex = 2;
-            this.button2.Text = "Tests";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.testsButton.Location = new System.Drawing.Point(115, 149);
+            this.testsButton.Name = "testsButton";
+            this.testsButton.Size = new System.Drawing.Size(75, 23);
+            this.testsButton.TabIndex = 2;
+            this.testsButton.Text = "Tests";
+            this.testsButton.UseVisualStyleBackColor = true;
+            this.testsButton.Click += new System.EventHandler(this.testsButton_Click);
             // 
             // button3
             // 
@@ -157,7 +157,7 @@ namespace PrilaLia
             this.ClientSize = new System.Drawing.Size(292, 273);
             this.Controls.Add(this.button3);
             this.Controls.Add(this.button1);
-            this.Controls.Add(this.button2);
+            this.Controls.Add(this.testsButton);
             this.Name = "Form1";
             this.ShowInTaskbar = false;
             this.Text = "Form1";
@@ -176,7 +176,7 @@ namespace PrilaLia
 
         }
 
-        private void startToolStripMenuItem_Click(object sender, EventArgs e)
+        private void configurazioneToolStripMenuItem_Click(object sender, EventArgs e)
         {
             Configurazione config = new Configurazione();
             config.Show();
@@ -205,7 +205,7 @@ namespace PrilaLia
 
         }
 
-        private void pianificataToolStripMenuItem_Click_1(object sender, EventArgs e)
+        private void pianificataToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (VerifyConfig())
             {
@@ -276,7 +276,7 @@ namespace PrilaLia
                 notifyIcon1.ShowBalloonTip(3000, "JALRALOR CHIUSURA automation", "Exporting done", ToolTipIcon.None);
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void testsButton_Click(object sender, EventArgs e)
         {
             Tests.JalralorTesting.AutomationTest();
 

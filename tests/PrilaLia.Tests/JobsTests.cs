@@ -138,7 +138,7 @@ namespace PrilaLia.Tests
             using (var form = new Form1())
             {
                 form.Show();
-                ((Button)form.Controls["button2"]).PerformClick();
+                ((Button)form.Controls["testsButton"]).PerformClick();
             }
 
             Assert.Equal("ok", machine.OutputColumn("Operation Status").First());
