@@ -21,10 +21,10 @@ namespace PrilaLia
         public static string GetLogFolder()
         {
             string currentPath = ConfigurationManager.AppSettings["LogFolder"].ToString();
-            string Solutionfolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            string executableFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
             // The comparison is an exact string match, so the same folder written with a trailing
             // backslash or different case is returned as configured.
-            if (currentPath != "" && currentPath != Solutionfolder)
+            if (currentPath != "" && currentPath != executableFolder)
             {
                 return currentPath;
             }
